@@ -42,10 +42,10 @@ namespace Lanletia.Keyboard {
         // 13 is WH_KEYBOARD_LL; thread id 0 hooks every thread on the desktop.
         _hook = SetWindowsHookEx(13, _proc, Marshal.GetHINSTANCE(Assembly.GetExecutingAssembly().GetModules()[0]), 0);
         _menu.MenuItems.AddRange(new MenuItem[] {
-          new MenuItem("Caps Lock", Click) { Checked = true,  DefaultItem = false, Enabled = true, Index = 0, Visible = true },
-          new MenuItem("Insert", Click)    { Checked = true,  DefaultItem = false, Enabled = true, Index = 1, Visible = true },
-          new MenuItem {                                 DefaultItem = false, Enabled = true, Index = 2, Text = "-",           Visible = true },
-          new MenuItem("Exit", Exit)       {                  DefaultItem = true,  Enabled = true, Index = 3, Visible = true }});
+          new MenuItem("Caps Lock", Click) { Checked = true },
+          new MenuItem("Insert", Click)    { Checked = true },
+          new MenuItem("-"),
+          new MenuItem("Exit", Exit)       { DefaultItem = true }});
         _icon.DoubleClick += Exit;
         _icon.Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Lanletia.Keyboard.App.ico"), 16, 16);
         _icon.Text = "Lanletia Key Choker";
