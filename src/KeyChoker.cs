@@ -67,8 +67,8 @@ namespace Lanletia.Keyboard {
     /// </summary>
     static bool IsChoked(int vkCode) {
       switch (vkCode) {
-        case 0x14: return _menu.MenuItems[0].Checked; // Caps Lock
-        case 0x2d: return _menu.MenuItems[1].Checked; // Insert
+        case (int)Keys.CapsLock: return _menu.MenuItems[0].Checked;
+        case (int)Keys.Insert:   return _menu.MenuItems[1].Checked;
         default:   return false;
       }
     }
